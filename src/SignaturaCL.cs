@@ -1,4 +1,3 @@
-using CommonCL;
 using System;
 using System.Runtime.InteropServices;
 

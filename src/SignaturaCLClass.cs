@@ -1,6 +1,5 @@
 namespace SignaturaCL
 {
-    using CommonCL;
     using com.itextpdf.text.pdf.security;
     using iTextSharp.text;
     using iTextSharp.text.io;
@@ -135,7 +134,7 @@ namespace SignaturaCL
             {
                 PdfReader pdfReader = new PdfReader(file);
                 AcroFields af = pdfReader.AcroFields;
-                List<string> names = af.GetSignatureNames();
+                IList<string> names = af.GetSignatureNames();
                 if (names.Count == 0)
                 {
                     message = "<Error>File is not signed PDF. Вы указали файл, который не содержит электронную подпись</Error>";
@@ -290,7 +289,7 @@ namespace SignaturaCL
 
                     }
 
-                    List<String> signatures = reader.AcroFields.GetSignatureNames();
+                    IList<String> signatures = reader.AcroFields.GetSignatureNames();
                     if (signatures.Count == 0) settings.signature2 = false; else settings.signature2 = true;
 
                     using (var fs = System.IO.File.OpenWrite(tempPdf))
