@@ -258,8 +258,8 @@ namespace SignaturaCL
 
         public static int getInt(string text, string start, string end, int def)
         {
-            int x = def;
-            int.TryParse(betweenStrings(text, start, end), out x);
+            int x;
+            if (!int.TryParse(betweenStrings(text, start, end), out x)) x = def;
             return x;
         }
 
