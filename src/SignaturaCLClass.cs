@@ -292,7 +292,7 @@ namespace SignaturaCL
                     IList<String> signatures = reader.AcroFields.GetSignatureNames();
                     if (signatures.Count == 0) settings.signature2 = false; else settings.signature2 = true;
 
-                    using (var fs = System.IO.File.OpenWrite(tempPdf))
+                    using (var fs = System.IO.File.Create(tempPdf))
                     {
                         PdfStamper stamper = null;
                         if (settings.signature2)
@@ -515,7 +515,7 @@ namespace SignaturaCL
                         reader.Info.Remove(entry.Key);
                     }
 
-                    using (var fs = System.IO.File.OpenWrite(tmpSignedFilePDF))
+                    using (var fs = System.IO.File.Create(tmpSignedFilePDF))
                     {
                         IExternalSignatureContainer ex = new MyExternalSignatureContainer(fileCMS);
                         MakeSignature.SignDeferred(reader, SignatureName, fs, ex);

@@ -107,6 +107,17 @@ namespace SignaturaCL.Tests
         }
 
         [Fact]
+        public void SigningWritesOverLargerOlderFiles()
+        {
+            File.WriteAllBytes(PathOf("again.tmp.pdf"), new byte[100000]);
+            File.WriteAllBytes(PathOf("again.pdf"), new byte[100000]);
+
+            string xml, message;
+            Assert.True(Verify(Sign(MakePdf(), Settings(), "again"), out xml, out message), xml);
+            Assert.Contains("SignatureCoversWholeDocument=\" True\"", xml);
+        }
+
+        [Fact]
         public void SaveTextWritesOrAnswersTheError()
         {
             Assert.Equal("OK", component.SaveText(PathOf("note.txt"), "Привет"));
