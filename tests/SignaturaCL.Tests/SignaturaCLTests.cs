@@ -256,7 +256,7 @@ namespace SignaturaCL.Tests
         }
 
         [Fact]
-        public void ConfigValuesAreReadBetweenTheirTags()
+        public void ConfigValuesAndSubjectFieldsAreRead()
         {
             string config = "<PDFFileName>a.pdf</PDFFileName><SignatureSize>20000</SignatureSize><NumberPage>x</NumberPage>";
             Assert.Equal("a.pdf", SignaturaCLClass.betweenStrings(config, "<PDFFileName>", "</PDFFileName>"));
@@ -264,6 +264,12 @@ namespace SignaturaCL.Tests
             Assert.Equal(20000, SignaturaCLClass.getInt(config, "<SignatureSize>", "</SignatureSize>", 10000));
             Assert.Equal(7, SignaturaCLClass.getInt(config, "<NumberPage>", "</NumberPage>", 7));
             Assert.Equal(1, SignaturaCLClass.getInt(config, "<llx>", "</llx>", 1));
+
+            string subject = cert.Subject;
+            Assert.Equal("007701234567", SignaturaCLClass.GetOID(subject, "INN"));
+            Assert.Equal("Иванов", SignaturaCLClass.GetOID(subject, "SN"));
+            Assert.Equal("Иванов Иван", SignaturaCLClass.GetOID(subject, "CN"));
+            Assert.Equal("", SignaturaCLClass.GetOID(subject, "E"));
         }
     }
 }
