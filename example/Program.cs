@@ -20,7 +20,7 @@ namespace SignaturaCL.Example
 
             ISignaturaCL signatura = new SignaturaCLClass();
             bool result;
-            string info;
+            string info, message = null;
 
             switch (args[0])
             {
@@ -35,12 +35,8 @@ namespace SignaturaCL.Example
                     result = signatura.AddCMS(File.ReadAllText(args[1]), out info);
                     break;
                 case "PVerify":
-                    string message;
                     result = signatura.PVerify(File.ReadAllText(args[1]), out info, out message);
-                    Console.WriteLine(result);
-                    Console.WriteLine(info);
-                    Console.WriteLine(message);
-                    return result ? 0 : 1;
+                    break;
                 default:
                     Console.WriteLine("Unknown method: " + args[0]);
                     return 1;
@@ -48,6 +44,7 @@ namespace SignaturaCL.Example
 
             Console.WriteLine(result);
             Console.WriteLine(info);
+            if (message != null) Console.WriteLine(message);
             return result ? 0 : 1;
         }
     }
