@@ -123,6 +123,7 @@ namespace SignaturaCL
             }
 
             bool status = false;
+            bool allValid = true;
             FileInfo f = new FileInfo(file);
             if (f.Length < 1024)
             {
@@ -169,12 +170,13 @@ namespace SignaturaCL
                             string isValid = "";
                             try
                             {
-                                signedCms.CheckSignature(true);
+                                signedCms.CheckSignature(false);
                                 status = true;
                             }
                             catch (Exception e)
                             {
                                 status = false;
+                                allValid = false;
                                 isValid = e.Message.ToString();
                             }
 
@@ -231,7 +233,7 @@ namespace SignaturaCL
                 pdfReader.Close();
 
                 pdfReader.Dispose();
-                return status;
+                return allValid;
             }
             catch (System.Exception e)
             {

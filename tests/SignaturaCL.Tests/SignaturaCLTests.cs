@@ -19,9 +19,28 @@ namespace SignaturaCL.Tests
         readonly X509Certificate2 cert = MakeCertificate();
         readonly ISignaturaCL component = new SignaturaCLClass();
 
+        public SignaturaCLTests()
+        {
+            Trust(true);
+        }
+
         public void Dispose()
         {
+            Trust(false);
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// PVerify checks the signer's chain: while a test runs, its certificate is a root that this user trusts.
+        /// </summary>
+        void Trust(bool trusted)
+        {
+            using (X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                X509Certificate2 root = X509CertificateLoader.LoadCertificate(cert.RawData);
+                if (trusted) store.Add(root); else store.Remove(root);
+            }
         }
 
         string PathOf(string name)
@@ -58,21 +77,21 @@ namespace SignaturaCL.Tests
             return new PDFSettings { UseFontName = DejaVu, signatureName = signatureName };
         }
 
-        byte[] DetachedCms(string bytesToSign)
+        byte[] DetachedCms(string bytesToSign, X509Certificate2 signer)
         {
             SignedCms cms = new SignedCms(new ContentInfo(File.ReadAllBytes(bytesToSign)), true);
-            cms.ComputeSignature(new CmsSigner(cert));
+            cms.ComputeSignature(new CmsSigner(signer ?? cert));
             return cms.Encode();
         }
 
         /// <summary>
         /// GetBytesToSign into name.tmp.pdf and name.bin, and the client's CMS over them into name.p7s.
         /// </summary>
-        void Prepare(byte[] pdf, PDFSettings settings, string name)
+        void Prepare(byte[] pdf, PDFSettings settings, string name, X509Certificate2 signer = null)
         {
             string err;
             Assert.True(SignaturaCLClass.GetBytesToSign(settings, "local", pdf, cert.Export(X509ContentType.Cert), PathOf(name + ".tmp.pdf"), PathOf(name + ".bin"), out err), err);
-            File.WriteAllBytes(PathOf(name + ".p7s"), DetachedCms(PathOf(name + ".bin")));
+            File.WriteAllBytes(PathOf(name + ".p7s"), DetachedCms(PathOf(name + ".bin"), signer));
         }
 
         string AddCmsConfig(string pdf, string cms, string signatureName, string save)
@@ -83,9 +102,9 @@ namespace SignaturaCL.Tests
         /// <summary>
         /// Prepare, then AddCMS into name.pdf: the signed PDF's path.
         /// </summary>
-        string Sign(byte[] pdf, PDFSettings settings, string name)
+        string Sign(byte[] pdf, PDFSettings settings, string name, X509Certificate2 signer = null)
         {
-            Prepare(pdf, settings, name);
+            Prepare(pdf, settings, name, signer);
             string info;
             Assert.True(component.AddCMS(AddCmsConfig(PathOf(name + ".tmp.pdf"), PathOf(name + ".p7s"), settings.signatureName, PathOf(name + ".pdf")), out info), info);
             return PathOf(name + ".pdf");
@@ -163,6 +182,20 @@ namespace SignaturaCL.Tests
             Assert.Contains("SignatureName=\"Signature2\"", xml);
             Assert.Equal(2, Regex.Matches(xml, "IsValid=\"True\"").Count);
             Assert.DoesNotContain("IsValid=\"False\"", xml);
+        }
+
+        [Fact]
+        public void PVerifyFailsWhenAnySignerIsNotTrusted()
+        {
+            string untrusted = Sign(MakePdf(), Settings(), "untrusted", MakeCertificate());
+            string xml, message;
+            Assert.False(Verify(untrusted, out xml, out message), xml);
+            Assert.Contains("подпись прошла проверку: Нет", message);
+
+            string second = Sign(File.ReadAllBytes(untrusted), Settings("Signature2"), "second");
+            Assert.False(Verify(second, out xml, out message), xml);
+            Assert.Matches("SignatureName=\"Signature1\"[^>]*IsValid=\"False\"", xml);
+            Assert.Matches("SignatureName=\"Signature2\"[^>]*IsValid=\"True\"", xml);
         }
 
         [Fact]
