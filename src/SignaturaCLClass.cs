@@ -198,7 +198,7 @@ namespace SignaturaCL
                                 message = message + "\nСертификат:\nВладелец: " + signer.Certificate.Subject.ToString() + "\n\nСерийный номер: " + signer.Certificate.SerialNumber + "\nОтпечаток: " + signer.Certificate.Thumbprint + "\nПериод действия: с " + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + " по " + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + " (UTC)\n\nУЦ: " + signer.Certificate.Issuer.ToString() + "\n";
 
                                 X509Certificate2 cert = signedCms.Certificates[0];
-                                xml += "<Signer><Subject>" + signer.Certificate.Subject.ToString() + "</Subject><SerialNumber>" + signer.Certificate.SerialNumber.ToString() + "</SerialNumber><Thumbprint>" + signer.Certificate.Thumbprint.ToString() + "</Thumbprint><NotBefore>" + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + "</NotBefore><NotAfter>" + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + "</NotAfter><Issuer>" + signer.Certificate.Issuer.ToString() + "</Issuer>";
+                                xml += "<Signer><Subject>" + System.Security.SecurityElement.Escape(signer.Certificate.Subject.ToString()) + "</Subject><SerialNumber>" + signer.Certificate.SerialNumber.ToString() + "</SerialNumber><Thumbprint>" + signer.Certificate.Thumbprint.ToString() + "</Thumbprint><NotBefore>" + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + "</NotBefore><NotAfter>" + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + "</NotAfter><Issuer>" + System.Security.SecurityElement.Escape(signer.Certificate.Issuer.ToString()) + "</Issuer>";
 
 
                                 CryptographicAttributeObjectEnumerator attributes = signer.SignedAttributes.GetEnumerator();
@@ -574,7 +574,7 @@ namespace SignaturaCL
             DateTime ddd = DateTime.Now;
             if (!File.Exists(file))
             {
-                info = "<Error>not found " + file + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </ DT> ";
+                info = "<Error>not found " + file + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
             byte[] unsignedPdf = null;
@@ -604,13 +604,13 @@ namespace SignaturaCL
 
             if (string.IsNullOrEmpty(client_id))
             {
-                info = "<Error>Обновите приложение</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </ DT> ";
+                info = "<Error>Обновите приложение</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
             if (string.IsNullOrEmpty(license))
             {
 
-                info = "<Error>Отсутствует лицензия для подписания PDF</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </ DT> ";
+                info = "<Error>Отсутствует лицензия для подписания PDF</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
 
@@ -631,11 +631,11 @@ namespace SignaturaCL
             if (!GetBytesToSign(settings, "local", unsignedPdf, cert, tmpFilePDF, saveFilenduSIGN, out err))
             {
                 if (File.Exists(tmpFilePDF)) File.Delete(tmpFilePDF);
-                info = "<Error>" + err + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </ DT> ";
+                info = "<Error>" + err + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
 
-            info = "<Answer>" + saveFilenduSIGN + "</Answer><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS>< DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+            info = "<Answer>" + saveFilenduSIGN + "</Answer><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
             return true;
         }
 
@@ -657,12 +657,12 @@ namespace SignaturaCL
             DateTime ddd = DateTime.Now;
             if (!File.Exists(file))
             {
-                info = "<Error>FilePDF not found:" + file + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS>< DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+                info = "<Error>FilePDF not found:" + file + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
                 return false;
             }
             if (!File.Exists(file2))
             {
-                info = "<Error>FileCMS not found:" + file2 + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS>< DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+                info = "<Error>FileCMS not found:" + file2 + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
                 return false;
             }
             byte[] unsignedPdf = null;
@@ -682,11 +682,11 @@ namespace SignaturaCL
 
             if (!PDFFile_Sign(signatureName, unsignedPdf, saveFilenduSIGN, signedData, out err))
             {
-                info = "<Error>" + err + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS>< DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+                info = "<Error>" + err + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
                 return false;
             }
 
-            info = "<Answer>" + saveFilenduSIGN + "</Answer><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS>< DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+            info = "<Answer>" + saveFilenduSIGN + "</Answer><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
             return true;
 
 
