@@ -133,7 +133,7 @@ namespace SignaturaCL
 
             try
             {
-                PdfReader pdfReader = new PdfReader(file);
+                using PdfReader pdfReader = new PdfReader(file);
                 AcroFields af = pdfReader.AcroFields;
                 IList<string> names = af.GetSignatureNames();
                 if (names.Count == 0)
@@ -580,6 +580,11 @@ namespace SignaturaCL
             byte[] unsignedPdf = null;
             byte[] cert = null;
 
+            if (!File.Exists(certFile))
+            {
+                info = "<Error>not found " + certFile + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
+                return false;
+            }
             unsignedPdf = File.ReadAllBytes(file);
             cert = File.ReadAllBytes(certFile);
 
