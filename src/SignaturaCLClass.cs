@@ -541,7 +541,7 @@ namespace SignaturaCL
             info = "";
 
             string file = betweenStrings(config, "<PDFFileName>", "</PDFFileName>");
-            string saveFilenduSIGN = betweenStrings(config, "<SaveFileName>", "</SaveFileName>");
+            string saveFileName = betweenStrings(config, "<SaveFileName>", "</SaveFileName>");
 
             string tmpFilePDF = betweenStrings(config, "<TmpFileName>", "</TmpFileName>");
 
@@ -571,10 +571,10 @@ namespace SignaturaCL
             int rectColorG = getInt(config, "<RectangleColorG>", "</RectangleColorG>", 0);
             int rectColorB = getInt(config, "<RectangleColorB>", "</RectangleColorB>", 0);
 
-            DateTime ddd = DateTime.Now;
+            DateTime start = DateTime.Now;
             if (!File.Exists(file))
             {
-                info = "<Error>not found " + file + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
+                info = "<Error>not found " + file + "</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
             byte[] unsignedPdf = null;
@@ -582,7 +582,7 @@ namespace SignaturaCL
 
             if (!File.Exists(certFile))
             {
-                info = "<Error>not found " + certFile + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
+                info = "<Error>not found " + certFile + "</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
             unsignedPdf = File.ReadAllBytes(file);
@@ -609,13 +609,13 @@ namespace SignaturaCL
 
             if (string.IsNullOrEmpty(client_id))
             {
-                info = "<Error>Обновите приложение</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
+                info = "<Error>Обновите приложение</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
             if (string.IsNullOrEmpty(license))
             {
 
-                info = "<Error>Отсутствует лицензия для подписания PDF</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
+                info = "<Error>Отсутствует лицензия для подписания PDF</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
 
@@ -633,14 +633,14 @@ namespace SignaturaCL
             settings.rectColorR = rectColorR;
             settings.rectColorG = rectColorG;
             settings.rectColorB = rectColorB;
-            if (!GetBytesToSign(settings, "local", unsignedPdf, cert, tmpFilePDF, saveFilenduSIGN, out err))
+            if (!GetBytesToSign(settings, "local", unsignedPdf, cert, tmpFilePDF, saveFileName, out err))
             {
                 if (File.Exists(tmpFilePDF)) File.Delete(tmpFilePDF);
-                info = "<Error>" + err + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
+                info = "<Error>" + err + "</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DTS><DT> " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm: ss.fff") + " </DT> ";
                 return false;
             }
 
-            info = "<Answer>" + saveFilenduSIGN + "</Answer><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+            info = "<Answer>" + saveFileName + "</Answer><DTS>" + start.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
             return true;
         }
 
@@ -655,26 +655,26 @@ namespace SignaturaCL
             info = "";
 
             string file = betweenStrings(config, "<PDFFileName>", "</PDFFileName>");
-            string file2 = betweenStrings(config, "<CMSFileName>", "</CMSFileName>");
+            string cmsFile = betweenStrings(config, "<CMSFileName>", "</CMSFileName>");
             string signatureName = betweenStrings(config, "<SignatureName>", "</SignatureName>");
-            string saveFilenduSIGN = betweenStrings(config, "<SaveFileName>", "</SaveFileName>");
+            string saveFileName = betweenStrings(config, "<SaveFileName>", "</SaveFileName>");
 
-            DateTime ddd = DateTime.Now;
+            DateTime start = DateTime.Now;
             if (!File.Exists(file))
             {
-                info = "<Error>FilePDF not found:" + file + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+                info = "<Error>FilePDF not found:" + file + "</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
                 return false;
             }
-            if (!File.Exists(file2))
+            if (!File.Exists(cmsFile))
             {
-                info = "<Error>FileCMS not found:" + file2 + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+                info = "<Error>FileCMS not found:" + cmsFile + "</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
                 return false;
             }
             byte[] unsignedPdf = null;
             byte[] signedData = null;
 
             unsignedPdf = File.ReadAllBytes(file);
-            signedData = File.ReadAllBytes(file2);
+            signedData = File.ReadAllBytes(cmsFile);
 
 
             if (string.IsNullOrEmpty(signatureName))
@@ -685,13 +685,13 @@ namespace SignaturaCL
 
             string err = "";
 
-            if (!PDFFile_Sign(signatureName, unsignedPdf, saveFilenduSIGN, signedData, out err))
+            if (!PDFFile_Sign(signatureName, unsignedPdf, saveFileName, signedData, out err))
             {
-                info = "<Error>" + err + "</Error><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+                info = "<Error>" + err + "</Error><DTS>" + start.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
                 return false;
             }
 
-            info = "<Answer>" + saveFilenduSIGN + "</Answer><DTS>" + ddd.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
+            info = "<Answer>" + saveFileName + "</Answer><DTS>" + start.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DTS><DT>" + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss.fff") + "</DT>";
             return true;
 
 
