@@ -29,7 +29,7 @@ namespace SignaturaCL
             catch (Exception ex)
             {
 
-                return ex.Message.ToString();
+                return ex.Message;
             }
         }
 
@@ -145,7 +145,7 @@ namespace SignaturaCL
 
                 foreach (string s in names)
                 {
-                    xml += "<Signature SignatureName=\"" + s.ToString() + "\" SignatureCoversWholeDocument=\" " + af.SignatureCoversWholeDocument(s).ToString() + "\" CertificationLevel =\"" + pdfReader.GetCertificationLevel().ToString() + "\" Revision=\"" + af.GetRevision(s).ToString() + "\" TotalRevisions=\"" + af.TotalRevisions.ToString() + "\" ";
+                    xml += "<Signature SignatureName=\"" + s + "\" SignatureCoversWholeDocument=\" " + af.SignatureCoversWholeDocument(s).ToString() + "\" CertificationLevel =\"" + pdfReader.GetCertificationLevel().ToString() + "\" Revision=\"" + af.GetRevision(s).ToString() + "\" TotalRevisions=\"" + af.TotalRevisions.ToString() + "\" ";
 
                     message = message + "\nИмя подписи: " + s;
                     PdfDictionary dic = af.GetSignatureDictionary(s);
@@ -177,7 +177,7 @@ namespace SignaturaCL
                             {
                                 status = false;
                                 allValid = false;
-                                isValid = e.Message.ToString();
+                                isValid = e.Message;
                             }
 
 
@@ -195,10 +195,9 @@ namespace SignaturaCL
                                 {
                                     File.WriteAllBytes(saveSIGN + "." + signer.Certificate.Thumbprint, rangeBytes);
                                 }
-                                message = message + "\nСертификат:\nВладелец: " + signer.Certificate.Subject.ToString() + "\n\nСерийный номер: " + signer.Certificate.SerialNumber + "\nОтпечаток: " + signer.Certificate.Thumbprint + "\nПериод действия: с " + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + " по " + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + " (UTC)\n\nУЦ: " + signer.Certificate.Issuer.ToString() + "\n";
+                                message = message + "\nСертификат:\nВладелец: " + signer.Certificate.Subject + "\n\nСерийный номер: " + signer.Certificate.SerialNumber + "\nОтпечаток: " + signer.Certificate.Thumbprint + "\nПериод действия: с " + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + " по " + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + " (UTC)\n\nУЦ: " + signer.Certificate.Issuer + "\n";
 
-                                X509Certificate2 cert = signedCms.Certificates[0];
-                                xml += "<Signer><Subject>" + System.Security.SecurityElement.Escape(signer.Certificate.Subject.ToString()) + "</Subject><SerialNumber>" + signer.Certificate.SerialNumber.ToString() + "</SerialNumber><Thumbprint>" + signer.Certificate.Thumbprint.ToString() + "</Thumbprint><NotBefore>" + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + "</NotBefore><NotAfter>" + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + "</NotAfter><Issuer>" + System.Security.SecurityElement.Escape(signer.Certificate.Issuer.ToString()) + "</Issuer>";
+                                xml += "<Signer><Subject>" + System.Security.SecurityElement.Escape(signer.Certificate.Subject) + "</Subject><SerialNumber>" + signer.Certificate.SerialNumber + "</SerialNumber><Thumbprint>" + signer.Certificate.Thumbprint + "</Thumbprint><NotBefore>" + signer.Certificate.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + "</NotBefore><NotAfter>" + signer.Certificate.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + "</NotAfter><Issuer>" + System.Security.SecurityElement.Escape(signer.Certificate.Issuer) + "</Issuer>";
 
 
                                 CryptographicAttributeObjectEnumerator attributes = signer.SignedAttributes.GetEnumerator();
@@ -238,8 +237,8 @@ namespace SignaturaCL
             catch (System.Exception e)
             {
 
-                xml += "<Error>" + e.Message.ToString() + "</Error>";
-                message = "<Error>" + e.Message.ToString() + "</Error>";
+                xml += "<Error>" + e.Message + "</Error>";
+                message = "<Error>" + e.Message + "</Error>";
                 xml += "<Information CountSignatures=\"0\" Start=\"" + beg + "\" Finish=\"" + DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss") + "\" />";
                 return false;
             }
@@ -381,7 +380,7 @@ namespace SignaturaCL
                             if (settings.numberPage == 0)
                                 settings.numberPage = reader.NumberOfPages;
 
-                            rect.Border = (int)(Rectangle.BOX);
+                            rect.Border = Rectangle.BOX;
                             rect.BorderWidth = 1;
                             rect.BorderColor = new BaseColor(settings.rectColorR, settings.rectColorG, settings.rectColorB);
                             if (!settings.signature2)
@@ -414,7 +413,7 @@ namespace SignaturaCL
                             }
 
                             PdfTemplate n2 = appearance.GetLayer(2);
-                            string signed = "Документ подписан электронной подписью\n" + cert.GetNameInfo(X509NameType.SimpleName, false).ToString() + inn + "\n";
+                            string signed = "Документ подписан электронной подписью\n" + cert.GetNameInfo(X509NameType.SimpleName, false) + inn + "\n";
                             if (settings.signature2)
                             {
                                 PdfTemplate n0 = appearance.GetLayer(0);
@@ -456,7 +455,7 @@ namespace SignaturaCL
 
                             signed = signed + "Серийный номер: " + cert.SerialNumber + "\n"
                             + "Действует с " + cert.NotBefore.ToString("yyyy.MM.dd HH:mm:ss") + " по " + cert.NotAfter.ToString("yyyy.MM.dd HH:mm:ss") + " (UTC)\n"
-                            + "УЦ: " + cert.GetNameInfo(X509NameType.SimpleName, true).ToString() + "\n";
+                            + "УЦ: " + cert.GetNameInfo(X509NameType.SimpleName, true) + "\n";
 
                             float fontSize = 8;
                             string FontPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Fonts), "ARIAL.TTF");
@@ -494,7 +493,7 @@ namespace SignaturaCL
             catch (System.Exception e)
             {
 
-                onErr = e.Message.ToString();
+                onErr = e.Message;
             }
             return false;
         }
@@ -528,8 +527,8 @@ namespace SignaturaCL
             }
             catch (System.Exception e)
             {
-                onErr = e.Message.ToString();
-                File.WriteAllText(tmpSignedFilePDF + ".log", e.Message.ToString() + "\n" + e.StackTrace.ToString());
+                onErr = e.Message;
+                File.WriteAllText(tmpSignedFilePDF + ".log", e.Message + "\n" + e.StackTrace);
 
             }
             return false;
