@@ -461,7 +461,7 @@ namespace SignaturaCL
                             string FontPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Fonts), "ARIAL.TTF");
                             if (settings.UseFontSize > 0) fontSize = settings.UseFontSize;
                             if (!string.IsNullOrEmpty(settings.UseFontName)) FontPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Fonts), settings.UseFontName);
-                            BaseFont bf = BaseFont.CreateFont(FontPath, "Identity-H", true);
+                            BaseFont bf = BaseFont.CreateFont(FontPath, BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
                             Font font = new Font(bf, fontSize, Font.NORMAL);
                             font.Color = rect.BorderColor;
                             float boxMargin = 5;
