@@ -155,11 +155,11 @@ namespace SignaturaCL
 
                     // Get the byte range
                     PdfArray arr = dic.GetAsArray(PdfName.BYTERANGE);
-                    using (Stream s2 = new RASInputStream(new RandomAccessSourceFactory().CreateRanged(raf.CreateSourceView(), arr.AsLongArray())))
+                    using (Stream rangeStream = new RASInputStream(new RandomAccessSourceFactory().CreateRanged(raf.CreateSourceView(), arr.AsLongArray())))
                     {
-                        using (MemoryStream ms = new MemoryStream((int)s2.Length))
+                        using (MemoryStream ms = new MemoryStream((int)rangeStream.Length))
                         {
-                            s2.CopyTo(ms);
+                            rangeStream.CopyTo(ms);
 
                             byte[] rangeBytes = ms.GetBuffer();
 
@@ -219,7 +219,7 @@ namespace SignaturaCL
                             }//while (signers.MoveNext())
                             rangeBytes = null;
 
-                        }//using (MemoryStream ms = new MemoryStream((int)s2.Length))
+                        }//using (MemoryStream ms = new MemoryStream((int)rangeStream.Length))
                     }
 
                     xml += "</Signature>";
@@ -482,9 +482,9 @@ namespace SignaturaCL
                         }//if (CertRAW!=null)
 
                         MakeSignature.SignExternalContainer(appearance, external, settings.signatureSize);
-                        using (var fs0 = System.IO.File.Create(saveToFile))
+                        using (var bytesToSign = System.IO.File.Create(saveToFile))
                         {
-                            CopyStream(appearance.GetRangeStream(), fs0);
+                            CopyStream(appearance.GetRangeStream(), bytesToSign);
                         }
                     }
                 }
