@@ -518,8 +518,8 @@ namespace SignaturaCL
 
                     using (var fs = System.IO.File.Create(tmpSignedFilePDF))
                     {
-                        IExternalSignatureContainer ex = new MyExternalSignatureContainer(fileCMS);
-                        MakeSignature.SignDeferred(reader, SignatureName, fs, ex);
+                        IExternalSignatureContainer external = new MyExternalSignatureContainer(fileCMS);
+                        MakeSignature.SignDeferred(reader, SignatureName, fs, external);
                         fs.Close();
                     }
                 }
