@@ -229,9 +229,6 @@ namespace SignaturaCL
 
                 xml += "</Signatures>";
 
-                pdfReader.Close();
-
-                pdfReader.Dispose();
                 return allValid;
             }
             catch (System.Exception e)
